@@ -9,6 +9,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Serialization;
 using Garverio.SharePoint.Licensing;
+using License = Garverio.SharePoint.Licensing.License;
 using System.ComponentModel;
 using System.Web;
 

@@ -174,7 +174,7 @@ if (highlightItem)
                 }
             }
 
-            listOutput += (DisplayHorizontally ? "<tr>" : "") + "</table>";
+            listOutput += (DisplayHorizontally ? "</tr>" : "") + "</table>";
 
             litArticles.Text = listOutput;
 
