@@ -28,9 +28,10 @@ namespace Garverio.SharePoint.Components.Articles.Tests
         {
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "start.sh"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-            foreach (string file in Directory.GetFiles(Path.Combine(repo, "site"), "*", SearchOption.AllDirectories))
+            string site = Path.Combine(repo, "site");
+            foreach (string file in Directory.GetFiles(site, "*", SearchOption.AllDirectories))
             {
-                string copy = _dir + file.Substring(repo.Length + 5);
+                string copy = _dir + file.Substring(site.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }

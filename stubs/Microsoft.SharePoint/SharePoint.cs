@@ -168,14 +168,14 @@ namespace Microsoft.SharePoint
             return field.InternalName;
         }
 
-        public bool ContainsField(string name) { return _fields.Any(f => f.Title == name || f.InternalName == name); }
+        public bool ContainsField(string name) { return Find(name) != null; }
 
         public SPField GetFieldByInternalName(string internalName) { return Get(internalName); }
 
-        internal SPField Get(string name)
-        {
-            return _fields.FirstOrDefault(f => f.InternalName == name) ?? _fields.FirstOrDefault(f => f.Title == name) ?? throw new ArgumentException("No field " + name + ".");
-        }
+        internal SPField Get(string name) { return Find(name) ?? throw new ArgumentException("No field " + name + "."); }
+
+        // By internal name, else by display name.
+        private SPField Find(string name) { return _fields.FirstOrDefault(f => f.InternalName == name) ?? _fields.FirstOrDefault(f => f.Title == name); }
     }
 
     public class SPField
