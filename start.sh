@@ -28,5 +28,5 @@ http {
 CONF
 fastcgi-mono-server4 /applications=/:"$site" /socket=unix:"$run/fastcgi.socket" &
 nginx -c "$run/nginx.conf" -g 'daemon off;' &
-trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$run"' EXIT
+trap 'kill $(jobs -p) 2>/dev/null; wait; rm -rf "$run"' EXIT
 wait -n
