@@ -174,10 +174,10 @@ namespace Garverio.SharePoint.Components.Articles.Tests
         {
             string page = _site.Page("apply", Bound), edit = page + "?ControlMode=Edit";
             string list = Regex.Match(_site.Get(edit), "value=\"([^\"]+)\">Articles</option>").Groups[1].Value;
-            Func<string, string> apply = number => _site.Post(edit, _site.Get(edit), "wp$uc$btnApply", "Apply", "wp$uc$ddlArticlesList", list,
+            Func<string, string, string> apply = (number, color) => _site.Post(edit, _site.Get(edit), "wp$uc$btnApply", "Apply", "wp$uc$ddlArticlesList", list,
                 "wp$uc$txtNumberOfItemsToDisplay", number, "wp$uc$chkHighlightFirstItem", "on", "wp$uc$rblTextSize", "xl", "wp$uc$ddlOrientation", "h",
-                "wp$uc$hidSelectedThemeColor1", "#2e7d32", "wp$uc$hidSelectedThemeColor2", "#66bb6a");
-            apply("1");
+                "wp$uc$hidSelectedThemeColor1", color, "wp$uc$hidSelectedThemeColor2", "#66bb6a");
+            apply("1", "#2e7d32");
             string html = _site.Get(page);
             Assert.Single(Regex.Matches(html, "ViewArticle\\('").Cast<Match>());
             Assert.Contains("<table cellpadding=6><tr><td valign=top style=\"background-color:#efefef;", html);
@@ -185,11 +185,13 @@ namespace Garverio.SharePoint.Components.Articles.Tests
             Assert.Contains("font-size:31px", html);
             Assert.Contains("color:#2e7d32", html);
             Assert.Contains("color:#66bb6a", html);
-            Assert.Contains("Something went wrong while applying the changes.", apply("123"));
+            Assert.Contains("Something went wrong while applying the changes.", apply("123", "#2e7d32"));
             Assert.Single(Regex.Matches(_site.Get(page), "ViewArticle\\('").Cast<Match>());
-            apply("ab");
+            Assert.Contains("Something went wrong while applying the changes.", apply("1", "\"#2e7d32\""));
+            Assert.DoesNotContain("color:\"", _site.Get(page));
+            apply("ab", "#2e7d32");
             Assert.Matches("value=\"5\" name=\"wp\\$uc\\$txtNumberOfItemsToDisplay\"", _site.Get(edit));
-            apply("0");
+            apply("0", "#2e7d32");
             Assert.Matches("value=\"1\" name=\"wp\\$uc\\$txtNumberOfItemsToDisplay\"", _site.Get(edit));
         }
     }

@@ -9,6 +9,7 @@ using System.Collections.ObjectModel;
 using Microsoft.SharePoint.Utilities;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint.WebPartPages;
 
 namespace Garverio.SharePoint.Components.Articles.GarverioArticles
@@ -18,6 +19,7 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
         protected const string FIELD_EXPIRY_DATE = "Expiry Date";
         protected const string FIELD_SUMMARY = "Summary";
         protected const string FIELD_BODY = "Body";
+        protected const string THEME_COLOR_PATTERN = "^(#[0-9a-fA-F]{6})?$";
         public string DefaultArticlesListName { get; set; }
         public Guid ArticlesListID { get; set; }
         public int NumberOfItemsToDisplay { get; set; }
@@ -74,7 +76,8 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
                 // Binding to a pre-defined Articles list upon first render
                 if (ArticlesListID == Guid.Empty && DefaultArticlesListName.Length > 0)
                 {
-                    var wpm = _web.GetLimitedWebPartManager(Request.Url.ToString(), PersonalizationScope.Shared);
+                    using var wpm = _web.GetLimitedWebPartManager(Request.Url.ToString(), PersonalizationScope.Shared);
+                    using var wpmWeb = wpm.Web;
 
                     var vww = wpm.WebParts[this.Parent.ID] as GarverioArticles;
 
@@ -270,7 +273,7 @@ if (highlightItem)
                     }
                 }
 
-                ddlArticlesList.SelectedValue = ArticlesListID.ToString();
+                ddlArticlesList.SelectedIndex = ddlArticlesList.Items.IndexOf(ddlArticlesList.Items.FindByValue(ArticlesListID.ToString()));
                 txtNumberOfItemsToDisplay.Text = NumberOfItemsToDisplay.ToString();
                 chkHighlightFirstItem.Checked = HighlightFirstItem;
                 chkShowDates.Checked = ShowDates;
@@ -326,7 +329,8 @@ if (highlightItem)
         {
             try
             {
-                var wpm = _web.GetLimitedWebPartManager(Request.Url.ToString(), PersonalizationScope.Shared);
+                using var wpm = _web.GetLimitedWebPartManager(Request.Url.ToString(), PersonalizationScope.Shared);
+                using var wpmWeb = wpm.Web;
                 var vww = wpm.WebParts[this.Parent.ID] as GarverioArticles;
 
                 if (txtNumberOfItemsToDisplay.Text.Length > 2)
@@ -344,6 +348,11 @@ if (highlightItem)
                 catch
                 {
                     txtNumberOfItemsToDisplay.Text = GarverioArticles.NUMBER_OF_ITEMS_DEFAULT.ToString();
+                }
+
+                if (!Regex.IsMatch(hidSelectedThemeColor1.Value, THEME_COLOR_PATTERN) || !Regex.IsMatch(hidSelectedThemeColor2.Value, THEME_COLOR_PATTERN))
+                {
+                    throw new Exception("Invalid theme color.");
                 }
 
                 vww.ArticlesListID = new Guid(ddlArticlesList.SelectedValue);
@@ -379,7 +388,8 @@ if (highlightItem)
                 if (txtListName.Text.Trim().Length == 0)
                 { lblListNameErrorMessage.Text = "<p>Please enter a name for this list.</p>"; return; }
 
-                Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager limitedWebPartManager = _web.GetLimitedWebPartManager(Request.Url.ToString(), System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+                using Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager limitedWebPartManager = _web.GetLimitedWebPartManager(Request.Url.ToString(), System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+                using SPWeb limitedWebPartManagerWeb = limitedWebPartManager.Web;
                 GarverioArticles articles = limitedWebPartManager.WebParts[this.Parent.ID] as GarverioArticles;
 
                 if (articles.ArticlesListID != Guid.Empty) throw new Exception("List already created.");

@@ -58,7 +58,7 @@ namespace Microsoft.SharePoint
         internal SPSite(IEnumerable<ThmxTheme> themes) { Themes = themes.ToList(); }
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         // Saved web part settings, by page path and web part ID.
         internal readonly Dictionary<string, Dictionary<string, object>> WebPartSettings = new Dictionary<string, Dictionary<string, object>>(StringComparer.OrdinalIgnoreCase);
@@ -77,6 +77,9 @@ namespace Microsoft.SharePoint
         public SPListCollection Lists { get; private set; }
         public bool AllowUnsafeUpdates { get; set; }
         public string ServerRelativeUrl { get { return HttpRuntime.AppDomainAppVirtualPath; } }
+
+        // Holds nothing to release: the site is kept in memory for the life of the application.
+        public void Dispose() { }
 
         public IEnumerable<SPList> GetListsOfType(SPBaseType baseType)
         {

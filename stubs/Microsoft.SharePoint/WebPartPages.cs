@@ -35,7 +35,7 @@ namespace Microsoft.SharePoint.WebPartPages
 
     public class SPWebPartManager : WebPartManager { }
 
-    public class SPLimitedWebPartManager
+    public class SPLimitedWebPartManager : IDisposable
     {
         private readonly SPWeb _web;
         private readonly string _page;
@@ -47,6 +47,10 @@ namespace Microsoft.SharePoint.WebPartPages
         }
 
         public SPLimitedWebPartCollection WebParts { get { return new SPLimitedWebPartCollection(); } }
+        public SPWeb Web { get { return _web; } }
+
+        // Holds nothing to release: the site is kept in memory.
+        public void Dispose() { }
 
         // Keeps the web part's personalizable properties, Title and ChromeType for this page.
         public void SaveChanges(System.Web.UI.WebControls.WebParts.WebPart webPart)
