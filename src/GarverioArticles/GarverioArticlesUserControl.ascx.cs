@@ -79,15 +79,15 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
                     using var wpm = _web.GetLimitedWebPartManager(Request.Url.ToString(), PersonalizationScope.Shared);
                     using var wpmWeb = wpm.Web;
 
-                    var vww = wpm.WebParts[this.Parent.ID] as GarverioArticles;
+                    var articles = wpm.WebParts[this.Parent.ID] as GarverioArticles;
 
-                    vww.ArticlesListID = _web.Lists[DefaultArticlesListName].ID;
-                    vww.DefaultArticlesListName = string.Empty;
+                    articles.ArticlesListID = _web.Lists[DefaultArticlesListName].ID;
+                    articles.DefaultArticlesListName = string.Empty;
 
-                    this.ArticlesListID = vww.ArticlesListID;
-                    this.DefaultArticlesListName = vww.DefaultArticlesListName;
+                    this.ArticlesListID = articles.ArticlesListID;
+                    this.DefaultArticlesListName = articles.DefaultArticlesListName;
 
-                    wpm.SaveChanges(vww);
+                    wpm.SaveChanges(articles);
                 }
             }
             catch { }
@@ -331,7 +331,7 @@ if (highlightItem)
             {
                 using var wpm = _web.GetLimitedWebPartManager(Request.Url.ToString(), PersonalizationScope.Shared);
                 using var wpmWeb = wpm.Web;
-                var vww = wpm.WebParts[this.Parent.ID] as GarverioArticles;
+                var articles = wpm.WebParts[this.Parent.ID] as GarverioArticles;
 
                 if (txtNumberOfItemsToDisplay.Text.Length > 2)
                 {
@@ -355,25 +355,25 @@ if (highlightItem)
                     throw new Exception("Invalid theme color.");
                 }
 
-                vww.ArticlesListID = new Guid(ddlArticlesList.SelectedValue);
-                vww.NumberOfItemsToDisplay = int.Parse(txtNumberOfItemsToDisplay.Text);
-                vww.HighlightFirstItem = chkHighlightFirstItem.Checked;
-                vww.ShowDates = chkShowDates.Checked;
-                vww.TextSize = rblTextSize.SelectedValue;
-                vww.DisplayHorizontally = ddlOrientation.SelectedValue == "h" ? true : false;
-                vww.ThemeColor1 = hidSelectedThemeColor1.Value;
-                vww.ThemeColor2 = hidSelectedThemeColor2.Value;
+                articles.ArticlesListID = new Guid(ddlArticlesList.SelectedValue);
+                articles.NumberOfItemsToDisplay = int.Parse(txtNumberOfItemsToDisplay.Text);
+                articles.HighlightFirstItem = chkHighlightFirstItem.Checked;
+                articles.ShowDates = chkShowDates.Checked;
+                articles.TextSize = rblTextSize.SelectedValue;
+                articles.DisplayHorizontally = ddlOrientation.SelectedValue == "h" ? true : false;
+                articles.ThemeColor1 = hidSelectedThemeColor1.Value;
+                articles.ThemeColor2 = hidSelectedThemeColor2.Value;
 
-                this.ArticlesListID = vww.ArticlesListID;
-                this.NumberOfItemsToDisplay = vww.NumberOfItemsToDisplay;
-                this.HighlightFirstItem = vww.HighlightFirstItem;
-                this.ShowDates = vww.ShowDates;
-                this.TextSize = vww.TextSize;
-                this.DisplayHorizontally = vww.DisplayHorizontally;
-                this.ThemeColor1 = vww.ThemeColor1;
-                this.ThemeColor2 = vww.ThemeColor2;
+                this.ArticlesListID = articles.ArticlesListID;
+                this.NumberOfItemsToDisplay = articles.NumberOfItemsToDisplay;
+                this.HighlightFirstItem = articles.HighlightFirstItem;
+                this.ShowDates = articles.ShowDates;
+                this.TextSize = articles.TextSize;
+                this.DisplayHorizontally = articles.DisplayHorizontally;
+                this.ThemeColor1 = articles.ThemeColor1;
+                this.ThemeColor2 = articles.ThemeColor2;
 
-                wpm.SaveChanges(vww);
+                wpm.SaveChanges(articles);
             }
             catch (Exception)
             {
