@@ -106,9 +106,7 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
         {
             ToolPart[] toolparts = new ToolPart[1];
 
-            var a = new WebPartToolPart();
-
-            toolparts[0] = a;
+            toolparts[0] = new WebPartToolPart();
 
             return toolparts;
         }
