@@ -151,17 +151,12 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
 
                 string formatStyle = "padding-bottom:12px;";
 
-                bool highlightItem = false;
-                
-                    if (i == 0 && HighlightFirstItem)
-                    {
-                        highlightItem = true;
-                    }
+                bool highlightItem = i == 0 && HighlightFirstItem;
 
-if (highlightItem)
-{
-     formatStyle = "background-color:#efefef; padding:14px;";
-}
+                if (highlightItem)
+                {
+                    formatStyle = "background-color:#efefef; padding:14px;";
+                }
 
                 listOutput
                     += (DisplayHorizontally ? "" : "<tr>")
@@ -205,15 +200,11 @@ if (highlightItem)
                     case "xl": fontOne = 24; fontTwo = 16; break;
                 }
 
-if (highlightItem)
-{
-    try
-    {
-        fontOne = (int)(fontOne * 1.33);
-        fontTwo = (int)(fontTwo * 1.33);
-    }
-    catch { }
-}
+                if (highlightItem)
+                {
+                    fontOne = (int)(fontOne * 1.33);
+                    fontTwo = (int)(fontTwo * 1.33);
+                }
 
                 string subText = string.Empty;
 
