@@ -190,27 +190,27 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
                 string itemLink
                     = "<a href=\"#\" onclick=\"" + this.ClientID + "ViewArticle('" + article.ParentList.ID + "', '" + article.ID + "');\" style=\"color:" + ThemeColor1 + ";\">";
 
-                int fontOne = 16, fontTwo = 12;
+                int titleFontSize = 16, summaryFontSize = 12;
 
                 switch (TextSize)
                 {
-                    case "xs": fontOne = 11; fontTwo = 11; break;
-                    case "s": fontOne = 14; fontTwo = 11; break;
-                    case "l": fontOne = 18; fontTwo = 14; break;
-                    case "xl": fontOne = 24; fontTwo = 16; break;
+                    case "xs": titleFontSize = 11; summaryFontSize = 11; break;
+                    case "s": titleFontSize = 14; summaryFontSize = 11; break;
+                    case "l": titleFontSize = 18; summaryFontSize = 14; break;
+                    case "xl": titleFontSize = 24; summaryFontSize = 16; break;
                 }
 
                 if (highlightItem)
                 {
-                    fontOne = (int)(fontOne * 1.33);
-                    fontTwo = (int)(fontTwo * 1.33);
+                    titleFontSize = (int)(titleFontSize * 1.33);
+                    summaryFontSize = (int)(summaryFontSize * 1.33);
                 }
 
                 string subText = string.Empty;
 
                 if (ShowDates)
                 {
-                    subText = "<br><font style=\"font-size:" + (fontTwo - 1) + "px; color:#bbbbbb;\">" + ((DateTime)article["Created"]).ToString("dd MMMM yyyy") + "</font><br>";
+                    subText = "<br><font style=\"font-size:" + (summaryFontSize - 1) + "px; color:#bbbbbb;\">" + ((DateTime)article["Created"]).ToString("dd MMMM yyyy") + "</font><br>";
                 }
 
                 output
@@ -221,8 +221,8 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
 										  </table>"
                         , itemLink + SPHttpUtility.HtmlEncode(article.Title) + "</a>" + subText
                         , SPHttpUtility.HtmlEncode(article.GetFormattedValue(FIELD_SUMMARY)).Replace("\r\n", "<br>")
-                        , fontOne
-                        , fontTwo
+                        , titleFontSize
+                        , summaryFontSize
                         , ThemeColor2
                         , DisplayHorizontally ? "150%" : "100%");
             }
