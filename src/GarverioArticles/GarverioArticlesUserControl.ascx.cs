@@ -268,7 +268,7 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
                 txtNumberOfItemsToDisplay.Text = NumberOfItemsToDisplay.ToString();
                 chkHighlightFirstItem.Checked = HighlightFirstItem;
                 chkShowDates.Checked = ShowDates;
-                rblTextSize.SelectedValue = TextSize.ToString();
+                rblTextSize.SelectedValue = TextSize;
                 ddlOrientation.SelectedValue = DisplayHorizontally ? "h" : "v";
                 hidSelectedThemeColor1.Value = ThemeColor1;
                 hidSelectedThemeColor2.Value = ThemeColor2;
@@ -351,7 +351,7 @@ namespace Garverio.SharePoint.Components.Articles.GarverioArticles
                 articles.HighlightFirstItem = chkHighlightFirstItem.Checked;
                 articles.ShowDates = chkShowDates.Checked;
                 articles.TextSize = rblTextSize.SelectedValue;
-                articles.DisplayHorizontally = ddlOrientation.SelectedValue == "h" ? true : false;
+                articles.DisplayHorizontally = ddlOrientation.SelectedValue == "h";
                 articles.ThemeColor1 = hidSelectedThemeColor1.Value;
                 articles.ThemeColor2 = hidSelectedThemeColor2.Value;
 
